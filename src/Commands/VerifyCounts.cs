@@ -1,0 +1,23 @@
+/*
+ * Holds the tallies of a verification run, which add up field by field with + and print as one
+ * summary line.
+ */
+namespace GbxCLI.Commands;
+
+internal readonly record struct VerifyCounts(int Parsed, int Failed, int Skipped, int Unstored = 0)
+{
+    public int Parsed { get; init; } = Parsed;
+    public int Failed { get; init; } = Failed;
+    public int Skipped { get; init; } = Skipped;
+    public int Unstored { get; init; } = Unstored;
+
+    public static VerifyCounts operator +(VerifyCounts left, VerifyCounts right) =>
+        new(left.Parsed + right.Parsed, left.Failed + right.Failed, left.Skipped + right.Skipped, left.Unstored + right.Unstored);
+
+    /// <summary>
+    /// The clause about entries without stored data is added only when Unstored is nonzero.
+    /// </summary>
+    public override string ToString() => Unstored == 0
+        ? $"Parsed {Parsed} Gbx files; {Failed} failed; {Skipped} non-Gbx files skipped."
+        : $"Parsed {Parsed} Gbx files; {Failed} failed; {Skipped} non-Gbx files skipped; {Unstored} entries without stored data skipped.";
+}

@@ -1,0 +1,3 @@
+namespace GbxCLI;
+
+internal sealed record GbxBatchWrite(string? OutputDirectory, bool DryRun, bool Backup, bool Force, bool CompareWithOriginal = false);

@@ -1,0 +1,10 @@
+namespace GbxCLI;
+
+/// <summary>
+/// Error holds a getter failure text; when set, Value is not meaningful.
+/// </summary>
+internal sealed record InspectorMember(
+    string Name,
+    object? Value,
+    string? Error = null,
+    bool IsFormatted = false);
