@@ -12,9 +12,9 @@ internal static class ArgumentExtensions {
         return args.Current;
     }
 
-    public static ArgumentException Unexpected(string command, string arg)
+    public static ArgumentException Unexpected(this string command, string arg)
         => new($"Unexpected argument for {command}: {arg}.");
 
-    public static ArgumentException MissingInput(string command)
+    public static ArgumentException MissingInput(this string command)
         => new($"Missing input file for {command}.");
 }

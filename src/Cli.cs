@@ -131,7 +131,7 @@ internal static partial class Cli {
     /// Strips a leading PowerShell call operator and one pair of matching quotes, as left when a
     /// file is dragged into a terminal, such as &amp; 'C:\a b.Gbx' becoming C:\a b.Gbx.
     /// </summary>
-    private static string? CleanPath(string? line) {
+    internal static string? CleanPath(string? line) {
         if (line is null) {
             return null;
         }
@@ -148,6 +148,34 @@ internal static partial class Cli {
         }
 
         return value;
+    }
+
+    /// <summary>
+    /// The start menu of a run without arguments: each line is a path to open as gbx &lt;path&gt;
+    /// does, until an empty line or end of input. Without a console there is nothing to ask, so the
+    /// help is written instead.
+    /// </summary>
+    private static async Task RunWithoutArgumentsAsync(CliContext context) {
+        if (!context.IsInteractive) {
+            await CliHelp.WriteAsync(context.Console);
+            return;
+        }
+
+        while (true) {
+            await context.Console.WriteAsync("$888Drop or enter the path of a Gbx, PAK or ZIP file, or an empty line to quit:$z ");
+            var path = CleanPath(await context.Input.ReadLineAsync(context.CancellationToken));
+
+            if (string.IsNullOrEmpty(path)) {
+                return;
+            }
+
+            // A wrong path is reported and asked again, so the menu window stays useful.
+            try {
+                await InspectCommand.RunAsync(Enumerable.Empty<string>().GetEnumerator(), context, path);
+            } catch (Exception ex) when (ex is not OperationCanceledException) {
+                await context.Console.WriteLineAsync($"$f44gbx:$z {CliConsole.Escape(ex.Message)}");
+            }
+        }
     }
 
     private static async Task WaitForEnterToCloseAsync(CliContext context) {

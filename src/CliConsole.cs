@@ -6,6 +6,12 @@ internal sealed class CliConsole {
     public const string Written = "$4c4";
     public const string Error = "$f44";
     public const string Reset = "$z";
+    // The browser's names for the same colours.
+    public const string Dim = Label;
+    public const string Muted = Label;
+    public const string Header = Heading;
+    public const string Accent = Heading;
+    public const string ErrorColor = Error;
 
     public CliConsole(TextWriter writer, bool colors) {
         Writer = writer;

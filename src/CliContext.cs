@@ -1,5 +1,4 @@
 using GBX.NET;
-using GBX.NET.Extensions;
 using GBX.NET.LZO;
 using GBX.NET.ZLib;
 

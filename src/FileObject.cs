@@ -248,7 +248,7 @@ internal sealed class FileObject : IAsyncDisposable
                 break;
             case ZipArchive zip:
                 await console.WriteLineAsync("$888Format:$z ZIP");
-                await console.WriteLineAsync($"$888Files:$z {zip.Select().Count()}");
+                await console.WriteLineAsync($"$888Files:$z {zip.Select(null).Count()}");
 
                 break;
         }

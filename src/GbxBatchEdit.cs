@@ -3,4 +3,4 @@
  */
 namespace GbxCLI;
 
-internal sealed record GbxBatchEdit(bool? Changed, string Text);
+internal sealed record GbxBatchEdit(bool? Changed, string? Text);

@@ -1,4 +1,5 @@
 using GBX.NET;
+using GBX.NET.Components;
 using GBX.NET.Serialization.Chunking;
 using System.Collections;
 using System.Runtime.CompilerServices;
@@ -114,6 +115,116 @@ internal sealed partial class GbxPropertyComparer
 		comparer.Compare(left.Node, right.Node, nameof(Gbx.Node));
 
 		return comparer.differences;
+	}
+
+	/// <summary>
+	/// Reports where two values differ, descending into chunks, items, dictionaries, reference
+	/// descriptors and members, and stops once the list is full.
+	/// </summary>
+	private void Compare(object? left, object? right, string path)
+	{
+		cancellationToken.ThrowIfCancellationRequested();
+
+		// Covers both-null and the same instance, so the checks below can assume at least one
+		// non-null side.
+		if (IsFull || ReferenceEquals(left, right))
+		{
+			return;
+		}
+
+		// A type mismatch is reported as a change of the whole value rather than descending into
+		// incompatible members.
+		if (left is null || right is null || left.GetType() != right.GetType())
+		{
+			Changed(path, left, right);
+			return;
+		}
+
+		if (left is byte[] leftBytes && right is byte[] rightBytes)
+		{
+			CompareBytes(leftBytes, rightBytes, path);
+			return;
+		}
+
+		if (left is ITuple leftTuple && right is ITuple rightTuple)
+		{
+			// Same runtime type is already established, so both tuples have equal arity.
+			for (var index = 0; index < leftTuple.Length; index++)
+			{
+				Compare(leftTuple[index], rightTuple[index], $"{path}.Item{index + 1}");
+			}
+
+			return;
+		}
+
+		// Strings are enumerable, so they must be caught here as whole values before the
+		// collection branches.
+		if (left is string or System.Net.IPAddress || left is not IEnumerable && ValueInspector.IsScalar(left))
+		{
+			if (!left.Equals(right))
+			{
+				Changed(path, left, right);
+			}
+
+			return;
+		}
+
+		// Value types are copied on boxing, so identity tracking is meaningless for them; only
+		// reference types enter the visited set.
+		if (left.GetType().IsValueType)
+		{
+			if (left is IEnumerable && left.Equals(right))
+			{
+				return;
+			}
+		}
+		else if (!visited.Add((left, right)))
+		{
+			// A pair already on the path or already compared counts as equal; any difference there
+			// is reported by the first visit.
+			return;
+		}
+
+		// Order of cases matters: dictionaries and the specific reference types must match before
+		// the general IEnumerable case.
+		switch (left, right)
+		{
+			case (ZlibData leftData, ZlibData rightData):
+				CompareZlibData(leftData, rightData, path);
+				break;
+			case (NodeRef leftReference, NodeRef rightReference):
+				Compare(leftReference.Kind, rightReference.Kind, path + ".Kind");
+				if (leftReference.Kind == rightReference.Kind)
+				{
+					Compare(leftReference.Kind == NodeRefKind.Node ? leftReference.Node : leftReference.Descriptor,
+						leftReference.Kind == NodeRefKind.Node ? rightReference.Node : rightReference.Descriptor, path);
+				}
+				break;
+			case (GbxRefTableFile leftFile, GbxRefTableFile rightFile):
+				Compare(leftFile.FilePath.Replace('\\', '/'), rightFile.FilePath.Replace('\\', '/'), path + ".FilePath");
+				Compare(leftFile.RefTable.AncestorLevel, rightFile.RefTable.AncestorLevel, path + ".AncestorLevel");
+				CompareDescriptor(leftFile, rightFile, path);
+				break;
+			case (GbxRefTableResource leftResource, GbxRefTableResource rightResource):
+				Compare(leftResource.ResourceIndex, rightResource.ResourceIndex, path + ".ResourceIndex");
+				CompareDescriptor(leftResource, rightResource, path);
+				break;
+			case (IDictionary leftDictionary, IDictionary rightDictionary):
+				CompareDictionary(leftDictionary, rightDictionary, path);
+				break;
+			case (Exception leftException, Exception rightException):
+				Compare(leftException.Message, rightException.Message, path + ".Message");
+				break;
+			case (IEnumerable<IChunk> leftChunks, IEnumerable<IChunk> rightChunks):
+				CompareChunks(leftChunks, rightChunks, path);
+				break;
+			case (IEnumerable leftCollection, IEnumerable rightCollection):
+				CompareItems(leftCollection, rightCollection, path);
+				break;
+			default:
+				CompareMembers(left, right, path);
+				break;
+		}
 	}
 
 	private void CompareBytes(byte[] left, byte[] right, string path)

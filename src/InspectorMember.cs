@@ -3,6 +3,9 @@
  */
 namespace GbxCLI;
 
+/// <summary>
+/// Error holds a getter failure text; when set, Value is not meaningful.
+/// </summary>
 internal sealed record InspectorMember(
     string Name,
     object? Value,

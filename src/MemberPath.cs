@@ -280,6 +280,9 @@ internal sealed class MemberPath
             ?.Invoke(value, null);
     }
 
+    static Type GetMemberType(MemberInfo member) =>
+        member is PropertyInfo property ? property.PropertyType : ((FieldInfo)member).FieldType;
+
     /// <summary>
     /// Parse sets exactly one of the two fields per segment.
     /// </summary>

@@ -49,6 +49,36 @@ internal static class OutputFile
         }
     }
 
+    private static readonly char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
+
+    /// <summary>
+    /// The full path of an output folder with one trailing separator, so the prefix check in
+    /// GetDestination is exact: "/output/" matches "/output/a" but not "/output-other/a".
+    /// </summary>
+    public static string GetRoot(string directoryPath) =>
+        Path.TrimEndingDirectorySeparator(Path.GetFullPath(directoryPath)) + Path.DirectorySeparatorChar;
+
+    public static string GetDestination(string root, string entryPath)
+    {
+        var parts = PathPattern.Normalize(entryPath).Split('/');
+        // Empty parts come from paths such as "a//b" or a trailing slash. "." and ".." are refused
+        // outright, so escaping the root depends on this check and not only on GetFullPath.
+        if (Path.IsPathRooted(entryPath) || parts.Any(part =>
+            part is "" or "." or ".." || part.IndexOfAny(invalidFileNameChars) >= 0))
+        {
+            throw Unsafe(entryPath);
+        }
+
+        var destination = Path.GetFullPath(Path.Join([root, .. parts]));
+        // A second check after GetFullPath normalizes the path. It ignores case even on Linux, so
+        // it only rejects paths that are outside the root in every casing.
+        if (!destination.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw Unsafe(entryPath);
+        return destination;
+    }
+
+    private static InvalidDataException Unsafe(string entryPath) =>
+        new("Entry '" + entryPath + "' is not a safe relative file path.");
+
     private static void TryDelete(string path)
     {
         try { File.Delete(path); }

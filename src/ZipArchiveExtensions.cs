@@ -31,8 +31,11 @@ internal static class ZipArchiveExtensions
         return exact.Length > 0 ? exact : files.Where(entry => PathPattern.EndsWith(entry.FullName, pattern));
     }
 
-    /// <summary>Returns an archive entry and optional inner path.</summary>
-    public static (ZipArchiveEntry Entry, string? InnerPath)? Find(this ZipArchive archive, string path, bool requireInnerPath = false)
+    /// <summary>
+    /// Returns an archive entry and optional inner path. With allowEmpty, the whole path is never
+    /// an entry on its own, so a path that names no archive inside gives null and can stay a pattern.
+    /// </summary>
+    public static (ZipArchiveEntry Entry, string? InnerPath)? Find(this ZipArchive archive, string path, bool allowEmpty = false)
     {
         var normalized = PathPattern.Normalize(path).Trim('/');
         var wildcard = normalized.AsSpan().IndexOfAny('*', '?');
@@ -41,7 +44,7 @@ internal static class ZipArchiveExtensions
         var split = wildcard < 0 ? normalized.Length : normalized.LastIndexOf('/', wildcard);
 
         // Callers interested in inner data need a second segment.
-        if (requireInnerPath && split == normalized.Length)
+        if (allowEmpty && split == normalized.Length)
         {
             // With no wildcard, this moves the split back one segment so that something is left as
             // the inner path.

@@ -689,3 +689,11 @@ internal sealed class BrowserFrame
         return items;
     }
 }
+
+internal sealed record BrowserItem(
+    string Name,
+    string Description,
+    bool IsFormatted = false,
+    object? Value = null,
+    string? Error = null,
+    Func<CancellationToken, Task<object>>? OpenEntryAsync = null);

@@ -7,7 +7,6 @@
  * same session. Batch input takes a separate path through GbxBatchRunner.
  */
 using GBX.NET;
-using GbxCLI.Repl;
 
 namespace GbxCLI.Commands;
 
@@ -179,7 +178,7 @@ internal static class EvalCommand
                 .Select(value => ValueFormatter.Clean(ValueFormatter.Describe(value), 240));
             // A per-file message is produced only when not writing, with the results joined by " |
             // ".
-            return new GbxBatchEdit(Message: write is null ? string.Join(" | ", results) : null);
+            return new GbxBatchEdit(null, Text: write is null ? string.Join(" | ", results) : null);
         });
     }
 }

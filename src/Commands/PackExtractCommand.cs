@@ -7,6 +7,8 @@
  * all other pak entries are written from their raw bytes.
  */
 using System.IO.Compression;
+using GBX.NET;
+using GBX.NET.PAK;
 
 namespace GbxCLI.Commands;
 
@@ -37,6 +39,123 @@ internal static class PackExtractCommand
 	/// </summary>
 	private static StringComparer PathComparer =>
 		OperatingSystem.IsLinux() ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
+
+	public static async Task RunAsync(IEnumerator<string> args, CliContext context)
+	{
+		string? archivePath = null;
+		string? directoryPath = null;
+		string? filePattern = null;
+		var existingFiles = ExistingFiles.Fail;
+
+		while (args.MoveNext()) switch (args.Current)
+		{
+			case "-h" or "--help":
+				await CliHelp.WriteCommandAsync(context.Console, "pack");
+				return;
+			case "-f" or "--file":
+				filePattern = args.NextValue(args.Current);
+				break;
+			case "-o" or "--output":
+				directoryPath = args.NextValue(args.Current);
+				break;
+			case "--overwrite":
+				// Repeating the same option is allowed; only combining the two opposing ones is
+				// rejected.
+				if (existingFiles is ExistingFiles.Skip) throw ConflictingExistingOptions();
+				existingFiles = ExistingFiles.Overwrite;
+				break;
+			case "--skip-existing":
+				if (existingFiles is ExistingFiles.Overwrite) throw ConflictingExistingOptions();
+				existingFiles = ExistingFiles.Skip;
+				break;
+			case { } unexpected when unexpected.StartsWith('-'):
+				throw ArgumentExtensions.Unexpected("pack extract", unexpected);
+			default:
+				if (archivePath is not null) throw ArgumentExtensions.Unexpected("pack extract", args.Current);
+				archivePath = args.Current;
+				break;
+		}
+
+		if (String.IsNullOrWhiteSpace(archivePath))
+			throw ArgumentExtensions.MissingInput("pack extract");
+
+		var file = await FileObject.OpenArchiveAsync(archivePath, context.CancellationToken);
+		await using (file)
+		{
+			// An entry pattern in the archive path, such as A.pak/Media/*, selects like -f does.
+			filePattern ??= file.EntryPattern;
+			var unstored = 0;
+			IEnumerable<ExtractEntry> entries;
+			switch (file.Value)
+			{
+				case ZipArchive zip:
+					entries = zip.Select(filePattern).Select(entry =>
+						new ExtractEntry(entry.FullName, (destination, cancellationToken) =>
+							CopyZipEntryAsync(entry, destination, cancellationToken)));
+					break;
+
+				case Pak pak:
+					var pakEntries = pak.Select(filePattern).ToArray();
+					// Unstored entries have no data to copy. They are counted only so the summary
+					// can report them, and they never reach path validation.
+					unstored = pakEntries.Count(entry => entry.IsUnstored);
+					entries = pakEntries.Where(entry => !entry.IsUnstored).Select(entry =>
+						new ExtractEntry(entry.Path, (destination, cancellationToken) =>
+							CopyPakEntryAsync(pak, entry, destination, cancellationToken)));
+					break;
+
+				default:
+					throw new InvalidOperationException("Unexpected archive type.");
+			}
+
+			directoryPath ??= GetDefaultDirectoryName(file);
+
+			// Validation is deliberately front-loaded so a bad path or existing file cannot leave
+			// a half-extracted directory behind.
+			var entryArray = entries.ToArray();
+			var destinations = GetDestinations(directoryPath, entryArray, existingFiles);
+
+			var extracted = 0;
+			var failed = 0;
+			var skipped = 0;
+			for (var index = 0; index < entryArray.Length; index++)
+			{
+				context.CancellationToken.ThrowIfCancellationRequested();
+
+				var entry = entryArray[index];
+				var (destinationPath, destinationExists) = destinations[index];
+				// Existence was recorded during validation, not now, so a file created afterwards
+				// is overwritten even with --skip-existing.
+				if (destinationExists && existingFiles is ExistingFiles.Skip) { skipped++; continue; }
+
+				try
+				{
+					var directory = Path.GetDirectoryName(destinationPath);
+					if (directory is not null) Directory.CreateDirectory(directory);
+
+					await using var destination = File.Create(destinationPath);
+					await entry.CopyAsync(destination, context.CancellationToken);
+					// Closing before counting makes a flush failure fall into the catch as a
+					// failed entry rather than being reported as extracted. The later dispose from
+					// await using does nothing more.
+					destination.Close();
+					extracted++;
+					await context.Output.WriteLineAsync($" {PathPattern.ToDisplay(entry.Path)}");
+				}
+				catch (OperationCanceledException)
+				{
+					throw;
+				}
+				catch (Exception ex)
+				{
+					failed++;
+					await context.Output.WriteLineAsync($" Failed: {PathPattern.ToDisplay(entry.Path)} - {ex.Message}");
+				}
+			}
+
+			await context.Output.WriteLineAsync(GetSummary(directoryPath, extracted, failed, skipped, unstored));
+		}
+	}
 
 	private static ArgumentException ConflictingExistingOptions() =>
 		new("--overwrite and --skip-existing cannot be used together.");

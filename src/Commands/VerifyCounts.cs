@@ -4,7 +4,7 @@
  */
 namespace GbxCLI.Commands;
 
-internal readonly record struct VerifyCounts(int Parsed, int Failed, int Skipped, int Unstored = 0)
+internal readonly record struct VerifyCounts(int Parsed = 0, int Failed = 0, int Skipped = 0, int Unstored = 0)
 {
     public int Parsed { get; init; } = Parsed;
     public int Failed { get; init; } = Failed;
