@@ -230,6 +230,8 @@ internal sealed partial class GbxPropertyComparer
 	private void CompareBytes(byte[] left, byte[] right, string path)
 	{
 		var commonPrefixLength = left.AsSpan().CommonPrefixLength(right);
+		// For example, left {1,2,3} and right {1,2} share prefix 2, which equals the shorter
+		// length, so the lengths are compared; {1,9} against {1,2} reports index 1.
 
 		if (commonPrefixLength < Math.Min(left.Length, right.Length))
 		{
@@ -375,6 +377,8 @@ internal sealed partial class GbxPropertyComparer
 		var rightMembers = ValueInspector.GetMembers(right, true, hasExternalReferences);
 
 		// Members of both sides are paired in order.
+		// Zip stops at the shorter list; both lists come from the same type and flags, so they are
+		// expected to line up.
 		foreach (var (leftMember, rightMember) in leftMembers.Zip(rightMembers))
 		{
 			if (IsFull)
@@ -405,5 +409,8 @@ internal sealed partial class GbxPropertyComparer
 		}
 	}
 
+	/// <summary>
+	/// Each side is cut to 240 characters so large values keep the message readable.
+	/// </summary>
 	private static string Describe(object? value) => ValueFormatter.Clean(ValueFormatter.Describe(value), 240);
 }

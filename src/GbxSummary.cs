@@ -10,6 +10,10 @@ using GBX.NET.Components;
 
 namespace GbxCLI;
 
+/// <summary>
+/// Prints the console overview of a parsed file in fixed sections: header, body, external
+/// references, header chunks and node.
+/// </summary>
 internal sealed class GbxSummary(CliConsole console)
 {
     CliConsole console = console;
@@ -86,6 +90,8 @@ internal sealed class GbxSummary(CliConsole console)
         // any of those writes.
         await values.WriteTruncationNoticeAsync();
         await console.WriteLineAsync(string.Empty);
+        // The figures here describe the preview limits and have to be kept in step with whatever
+        // ConsoleValueWriter enforces.
         await console.WriteLineAsync($"$888Preview limits: 10 items per collection " +
             $"(100 chunks), 4 nesting levels, " +
             $"240 characters per value, 1000 detail lines. " +

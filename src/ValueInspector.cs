@@ -41,6 +41,8 @@ internal static class ValueInspector
     [UnconditionalSuppressMessage("Trimming", "IL2070", Justification = RootedJustification)]
     private static bool IsScalarType(Type type, HashSet<Type> visiting)
     {
+        // A nullable struct is judged by its underlying type, so int? counts as a scalar just as
+        // int does.
         type = Nullable.GetUnderlyingType(type) ?? type;
 
         if (type.IsPrimitive || type.IsEnum || type.IsByRefLike || type == typeof(string) || type == typeof(byte[]) || type == typeof(decimal))

@@ -102,6 +102,8 @@ internal sealed class VerifyCommand
                 throw new FileNotFoundException($"No files matching '{inputPath}' were found.", inputPath);
 
             VerifyCounts total = default;
+            // Each file is reported under its path relative to the folder, and a folder file
+            // is never treated as an archive entry selector.
             foreach (var diskFile in diskFiles)
             {
                 context.CancellationToken.ThrowIfCancellationRequested();
@@ -157,6 +159,7 @@ internal sealed class VerifyCommand
         (Pak pak, var indexRecovered) = await PakLoader.ParseAsync(stream, path, context.CancellationToken);
         using Pak pakToDispose = pak;
 
+        // The PAK index has to be in place before Select can enumerate entries.
         pak.EnsureIndex(indexRecovered);
 
         VerifyCounts counts = default;
@@ -178,6 +181,8 @@ internal sealed class VerifyCommand
             // goes on. Entries that aren't game files add to the third count.
             counts += await ReportAsync(
                 Path.Combine(path, PathPattern.ToDisplay(entry.Path)),
+                // The hash is not trusted here, so a damaged entry surfaces as a parse
+                // failure.
                 async () => await pak.CheckFileIsGbxAsync(entry.File, context.CancellationToken)
                     ? await VerifyGbxAsync(() => pak.OpenGbxFileAsync(
                         entry.File, settings, importDifficult: false, null, context.CancellationToken))
@@ -229,9 +234,12 @@ internal sealed class VerifyCommand
 
         return await ReportAsync(entryPath, async () =>
         {
+            // Zip entries are sequential; buffer the entry once.
             using MemoryStream data = await FileObject.BufferAsync(entry, context.CancellationToken);
             // The entry is buffered into memory so VerifyAsync can read its signature and then
             // rewind.
+            // Recursing through VerifyAsync lets nested PAK or ZIP files inside a ZIP be verified
+            // too.
             return await VerifyAsync(data, entryPath, innerPath);
         });
     }
@@ -267,6 +275,8 @@ internal sealed class VerifyCommand
         toWrite.Position = 0;
 
         // don't decrypt again
+        // The saved output is compared as written, so the reparse must not apply the decryption
+        // used for the source.
         var loadSettings = original.ReadSettings;
         loadSettings.EncryptionInitializer = null;
 
@@ -277,6 +287,10 @@ internal sealed class VerifyCommand
             throw new InvalidDataException("Round trip changed " + difference);
     }
 
+    /// <summary>
+    /// A Gbx whose root class has no body reader loads with a null Node; that counts as a failure,
+    /// not a parse.
+    /// </summary>
     private static VerifyCounts Parsed(Gbx gbx)
     {
         // The class id prints as eight hex digits, so 0x1234 becomes 0x00001234.

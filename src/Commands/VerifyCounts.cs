@@ -4,6 +4,10 @@
  */
 namespace GbxCLI.Commands;
 
+/// <summary>
+/// Tallies for one verification run; Unstored defaults to zero so callers that never see archive
+/// entries can omit it.
+/// </summary>
 internal readonly record struct VerifyCounts(int Parsed = 0, int Failed = 0, int Skipped = 0, int Unstored = 0)
 {
     public int Parsed { get; init; } = Parsed;
@@ -11,6 +15,9 @@ internal readonly record struct VerifyCounts(int Parsed = 0, int Failed = 0, int
     public int Skipped { get; init; } = Skipped;
     public int Unstored { get; init; } = Unstored;
 
+    /// <summary>
+    /// Adds field by field, so per-file or per-archive counts can be summed into one total.
+    /// </summary>
     public static VerifyCounts operator +(VerifyCounts left, VerifyCounts right) =>
         new(left.Parsed + right.Parsed, left.Failed + right.Failed, left.Skipped + right.Skipped, left.Unstored + right.Unstored);
 
