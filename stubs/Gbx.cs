@@ -148,21 +148,28 @@ public class Gbx
             return gbx;
         }
 
-        // A body that ends too early keeps the chunks read so far and reports the failure.
-        try
+        // A body that ends before its end marker is a broken file and throws. A chunk whose own data
+        // does not read keeps the chunks read so far and reports the failure in Body.Exception.
+        var reader = new BinaryReader(new MemoryStream(container.Body));
+        for (var id = reader.ReadUInt32(); id != EndMarker; id = reader.ReadUInt32())
         {
-            var reader = new BinaryReader(new MemoryStream(container.Body));
-            for (var id = reader.ReadUInt32(); id != EndMarker; id = reader.ReadUInt32())
+            var size = reader.ReadInt32();
+            var data = reader.ReadBytes(size);
+            if (data.Length != size)
             {
-                var data = reader.ReadBytes(reader.ReadInt32());
-                var chunk = node.CreateChunk(id) ?? new UnknownChunk(id);
-                chunk.Read(node, new BinaryReader(new MemoryStream(data)));
-                node.Chunks.Add(chunk);
+                throw new EndOfStreamException($"Chunk 0x{id:X8} ends early.");
             }
-        }
-        catch (Exception ex) when (ex is EndOfStreamException or IOException or InvalidDataException)
-        {
-            gbx.Body.Exception = ex;
+            var chunk = node.CreateChunk(id) ?? new UnknownChunk(id);
+            try
+            {
+                chunk.Read(node, new BinaryReader(new MemoryStream(data)));
+            }
+            catch (Exception ex) when (ex is EndOfStreamException or IOException or InvalidDataException)
+            {
+                gbx.Body.Exception = ex;
+                break;
+            }
+            node.Chunks.Add(chunk);
         }
 
         return gbx;
