@@ -37,6 +37,7 @@ public class RuleTests
     public async Task ComparerFindsAChangedValueAndChangedChunkData()
     {
         var changed = Map("Other");
+        // The last byte of the raw chunk "xyz", just before the four-byte end marker.
         changed[^5] = (byte)'q';
 
         var differences = GbxPropertyComparer.FindDifferences(await ParseAsync(Map("Old")), await ParseAsync(changed));
