@@ -383,8 +383,8 @@ internal sealed class Browser
         // The arguments are parsed in order: an optional as, then an optional --force, then the
         // path. So save --force gives force with an empty rest, and save as --force out.Gbx gives
         // force with the rest out.Gbx.
-        var as2 = arguments == "as" || arguments.StartsWith("as ", StringComparison.Ordinal);
-        var rest = as2 ? arguments[2..].Trim() : arguments;
+        var saveAs = arguments == "as" || arguments.StartsWith("as ", StringComparison.Ordinal);
+        var rest = saveAs ? arguments[2..].Trim() : arguments;
         var force = rest == forceFlag || rest.StartsWith(forceFlag + ' ', StringComparison.Ordinal);
         rest = force ? rest[forceFlag.Length..].Trim() : rest;
 
@@ -397,19 +397,19 @@ internal sealed class Browser
         }
 
         // Plain save takes no path, so save out.Gbx is rejected rather than read as save as.
-        if (!as2 && rest.Length > 0)
+        if (!saveAs && rest.Length > 0)
         {
             await NoticeAsync("Use save, or save as <path>.");
             return;
         }
 
-        var path = as2 ? Cli.CleanPath(rest) : frame.SavePath;
+        var path = saveAs ? Cli.CleanPath(rest) : frame.SavePath;
 
         // An empty save path here means the frame came from an archive or has never been given a
         // path.
         if (string.IsNullOrEmpty(path))
         {
-            await NoticeAsync(as2 ? "Use save as <path>." : "This Gbx is inside an archive, which is never written. Use save as <path>.");
+            await NoticeAsync(saveAs ? "Use save as <path>." : "This Gbx is inside an archive, which is never written. Use save as <path>.");
             return;
         }
 
