@@ -329,7 +329,7 @@ internal sealed class FileObject : IAsyncDisposable
             return new Opened(zip, name, stream.Length);
         }
 
-        var found = zip.Find(entryPath, allowEmpty: mode == OpenMode.Archive);
+        var found = zip.Find(entryPath, requireInnerPath: mode == OpenMode.Archive);
 
         ZipArchiveEntry entry;
         string? innerPath;

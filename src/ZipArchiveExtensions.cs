@@ -32,10 +32,11 @@ internal static class ZipArchiveExtensions
     }
 
     /// <summary>
-    /// Returns an archive entry and optional inner path. With allowEmpty, the whole path is never
-    /// an entry on its own, so a path that names no archive inside gives null and can stay a pattern.
+    /// Splits a path into an entry inside the zip and a path within that entry. For example,
+    /// "a/b.zip/x/y" is tried as "a/b.zip/x/y" first, then "a/b.zip/x", then "a/b.zip", until
+    /// exactly one entry matches.
     /// </summary>
-    public static (ZipArchiveEntry Entry, string? InnerPath)? Find(this ZipArchive archive, string path, bool allowEmpty = false)
+    public static (ZipArchiveEntry Entry, string? InnerPath)? Find(this ZipArchive archive, string path, bool requireInnerPath = false)
     {
         var normalized = PathPattern.Normalize(path).Trim('/');
         var wildcard = normalized.AsSpan().IndexOfAny('*', '?');
@@ -44,7 +45,7 @@ internal static class ZipArchiveExtensions
         var split = wildcard < 0 ? normalized.Length : normalized.LastIndexOf('/', wildcard);
 
         // Callers interested in inner data need a second segment.
-        if (allowEmpty && split == normalized.Length)
+        if (requireInnerPath && split == normalized.Length)
         {
             // With no wildcard, this moves the split back one segment so that something is left as
             // the inner path.

@@ -29,7 +29,7 @@ public class RuleTests
 
         var (entry, inner) = zip.Find("Maps/B.Map.Gbx/Chunks")!.Value;
         Assert.Equal(("Maps/B.Map.Gbx", "Chunks"), (entry.FullName, inner));
-        Assert.Null(zip.Find("Maps/*.Gbx", allowEmpty: true));
+        Assert.Null(zip.Find("Maps/*.Gbx", requireInnerPath: true));
         Assert.Throws<InvalidDataException>(() => zip.Find("A.Map.Gbx"));
     }
 
