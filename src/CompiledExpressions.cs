@@ -68,7 +68,7 @@ internal sealed class CompiledExpressions
         {
             scripts[i] = i == 0
                 ? CSharpScript.Create(expressions[i], options, globalsType)
-                : ((Script)scripts[i - 1]).ContinueWith(expressions[i], options);
+                : scripts[i - 1].ContinueWith(expressions[i], options);
 
             // Only errors stop compilation, and warnings are dropped. The first expression that
             // has errors ends the loop, and its errors are joined with spaces into the exception
