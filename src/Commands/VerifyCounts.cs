@@ -6,7 +6,8 @@ namespace GbxCLI.Commands;
 
 /// <summary>
 /// Tallies for one verification run; Unstored defaults to zero so callers that never see archive
-/// entries can omit it; the other counts default to zero too, so a call names only what it sets.
+/// entries can omit it.
+/// The other counts default to zero too, so a call names only what it sets.
 /// </summary>
 internal readonly record struct VerifyCounts(int Parsed = 0, int Failed = 0, int Skipped = 0, int Unstored = 0)
 {
